@@ -16,7 +16,7 @@ namespace LicenceServer
 
         public static bool verboseLogging = false;
 
-        static string dateTimeFormat = "dd-MM-yyyy HH:mm:ss:msss";
+        static string dateTimeFormat = "dd-MM-yyyy HH:mm:ss:fff";
 
         static ConcurrentQueue<string> eventQueue = new ConcurrentQueue<string>();
 

@@ -13,7 +13,7 @@ namespace Salamander.Util
                 if (ServiceInstallerHelper.TryStop(serviceName) == false) return;
                 if (serviceName.IndexOf('"') >= 0) return;
             
-                var process = new Process() {
+                using (var process = new Process() {
                     StartInfo = new ProcessStartInfo() {
                         WindowStyle = ProcessWindowStyle.Hidden,
                         FileName = "sc",
@@ -21,9 +21,11 @@ namespace Salamander.Util
                         CreateNoWindow = true,
                         UseShellExecute = true
                     }
-                };
-                process.Start();
-                process.WaitForExit(1000);
+                })
+                {
+                    process.Start();
+                    process.WaitForExit(1000);
+                }
             }
             catch (Exception ex)
             {
