@@ -59,9 +59,9 @@ namespace Salamander.Util
                             controller.Stop();
                         }
                     }
-                    catch (Exception ioexw)
+                    catch (Exception ex)
                     {
-                        Trace.WriteLine(ioexw,
+                        Trace.WriteLine(ex,
                             typeof(ServiceInstallerHelper).ToString());
                     }
                 }
